@@ -238,6 +238,7 @@ namespace DataMigrationWizard
                             if (!this.destDbStructure[tableId].Checked)
                             {
                                 addMessage(string.Format("{0}Skipping table {1} which was not selected for inclusion.", Environment.NewLine, this.destDbStructure[tableId].TableName));
+                                destinationRowCount[tableId] = -1;
                                 continue;
                             }
                             processedTables += 1;
@@ -900,6 +901,14 @@ namespace DataMigrationWizard
             return File.Exists(this.destDbFileName)
                 ? dda.OpenDatabase(this.destDbFileName, VistaDBDatabaseOpenMode.ExclusiveReadWrite, this.destDbPassword)
                 : dda.CreateDatabase(this.destDbFileName, true, this.destDbPassword, this.destDbStructure.ClusterSize, this.destDbStructure.LCID, this.destDbStructure.CaseSensitive);
+        }
+
+        /// <summary>
+        /// Asks a running migration to stop at its next check
+        /// </summary>
+        public void Abort()
+        {
+            this.abort = true;
         }
 
         internal DatabaseStructure SourceDbStructure
