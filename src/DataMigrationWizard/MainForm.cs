@@ -17,9 +17,9 @@ namespace DataMigrationWizard
 		private readonly MigrationType migrationType;
 		private readonly string source;
 		private readonly List<IPage> pages = new List<IPage>();
-		private readonly PageStep3b pageStep3b;
-		private readonly PageStep6 pageStep6;
-		private readonly PageStep7 pageStep7;
+		private PageStep3b pageStep3b;
+		private PageStep6 pageStep6;
+		private PageStep7 pageStep7;
 		private int pageIndex;
 		private DataMigrationEngine engine;
 		private Thread migrationThread;
@@ -44,9 +44,6 @@ namespace DataMigrationWizard
 			this.source = source;
 			this.DestinationDatabase = destination;
 			this.InitializeComponent();
-			this.pageStep3b = new PageStep3b(this);
-			this.pageStep6 = new PageStep6(this);
-			this.pageStep7 = new PageStep7(this);
 		}
 
 		#endregion
@@ -177,6 +174,11 @@ namespace DataMigrationWizard
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad(e);
+			// The pages are made once the command line's settings are set: page 7 reads
+			// HideOpenDatabaseButton when it is made.
+			this.pageStep3b = new PageStep3b(this);
+			this.pageStep6 = new PageStep6(this);
+			this.pageStep7 = new PageStep7(this);
 			this.NewMigration();
 		}
 
@@ -208,7 +210,7 @@ namespace DataMigrationWizard
 		private void SetButtons(SetButtonProperyDelegate setButtonProperty)
 		{
 			setButtonProperty(this.btnBack, this.CurrentPage.IsBackEnabled && this.pageIndex > 0);
-			setButtonProperty(this.btnNext, this.CurrentPage.IsNextEnabled && this.pageIndex < this.pages.Count - 1);
+			setButtonProperty(this.btnNext, this.CurrentPage.IsNextEnabled);
 			setButtonProperty(this.btnFinish, this.CurrentPage.IsFinishEnabled);
 			setButtonProperty(this.btnCancel, this.CurrentPage.IsCancelEnabled);
 		}

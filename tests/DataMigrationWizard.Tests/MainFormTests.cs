@@ -45,12 +45,13 @@ namespace DataMigrationWizard.Tests
         public void MigratesADatabaseFileThroughPages6And7()
         {
             string destination = TestDatabase.TempFile(".vdb");
-            using (MainForm form = Run("VistaDB", TestDatabase.Create("secret"), destination, "/sourcepassword:secret", "/password:new"))
+            using (MainForm form = Run("VistaDB", TestDatabase.Create("secret"), destination, "/sourcepassword:secret", "/password:new", "/hideopen"))
             {
                 Assert.Contains("Migration finished", form.Log);
                 ((Button)Find(form, "btnNext")).PerformClick();
                 Assert.Equal("Step 7", Find(form, "labelStep").Text);
                 Assert.True(Find(form, "btnFinish").Enabled);
+                Assert.False(Find(form, "btOpenDatabase").Visible);
             }
 
             using (IVistaDBDatabase db = VistaDBEngine.Connections.OpenDDA().OpenDatabase(destination, VistaDBDatabaseOpenMode.ExclusiveReadOnly, "new"))
@@ -62,6 +63,7 @@ namespace DataMigrationWizard.Tests
                 IVistaDBTableSchema child = db.TableSchema("Child");
                 Assert.Equal("A;B", child.ForeignKeys.Single().ForeignKey);
                 Assert.Equal("1", child.Identities["Id"].SeedValue);
+                Assert.Equal("V", new VistaDBReader.VistaDB4Reader(db).GetDatabaseStructure().Views[0].Name);
                 using (IVistaDBTable table = db.OpenTable("Parent", false, true))
                 {
                     Assert.Equal(3, table.RowCount);
