@@ -173,7 +173,7 @@ namespace AccessDataReader
                 {
                     foreignKeys.Add(new ForeignKeyStructure((string)rows[i]["FK_NAME"], (string)rows[i]["PK_TABLE_NAME"], tableName,
                         primaryColumns.ToString(0, primaryColumns.Length - 1), foreignColumns.ToString(0, foreignColumns.Length - 1),
-                        string.Empty, GetRule(rows[i]["UPDATE_RULE"]), GetRule(rows[i]["DELETE_RULE"])));
+                        string.Empty, SQLReader.GetRule(rows[i]["UPDATE_RULE"]), SQLReader.GetRule(rows[i]["DELETE_RULE"])));
                     foreignColumns.Length = 0;
                     primaryColumns.Length = 0;
                 }
@@ -210,20 +210,6 @@ namespace AccessDataReader
         private static DataRow[] Schema(OleDbConnection conn, Guid schema, object[] restrictions, string sort)
         {
             return conn.GetOleDbSchemaTable(schema, restrictions).Select(null, sort);
-        }
-
-        /// <summary>
-        /// Maps a referential rule text to its VistaDBReferentialIntegrity value
-        /// </summary>
-        private static int GetRule(object rule)
-        {
-            switch (rule as string)
-            {
-                case "CASCADE": return (int)VistaDBReferentialIntegrity.Cascade;
-                case "SET NULL": return (int)VistaDBReferentialIntegrity.SetNull;
-                case "SET DEFAULT": return (int)VistaDBReferentialIntegrity.SetDefault;
-                default: return (int)VistaDBReferentialIntegrity.None;
-            }
         }
     }
 }

@@ -199,6 +199,20 @@ namespace SQLDataReader
             return nativeData;
         }
 
+        /// <summary>
+        /// Maps a referential rule text (Access and Compact) to its VistaDBReferentialIntegrity value
+        /// </summary>
+        internal static int GetRule(object rule)
+        {
+            switch (rule as string)
+            {
+                case "CASCADE": return (int)VistaDBReferentialIntegrity.Cascade;
+                case "SET NULL": return (int)VistaDBReferentialIntegrity.SetNull;
+                case "SET DEFAULT": return (int)VistaDBReferentialIntegrity.SetDefault;
+                default: return (int)VistaDBReferentialIntegrity.None;
+            }
+        }
+
         private static DataTable Query(SqlConnection conn, string sql, int objectId)
         {
             using (SqlCommand command = new SqlCommand(sql, conn))

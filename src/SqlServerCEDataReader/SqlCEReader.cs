@@ -141,7 +141,7 @@ namespace SqlServerCEDataReader
                 foreignKeys.Add(new ForeignKeyStructure((string)foreignKey[0][0], primaryTable, tableName,
                     string.Join(",", primaryColumns.ConvertAll(row => "[" + row[0] + "]")),
                     string.Join(",", foreignKey.ConvertAll(row => "[" + row[4] + "]")),
-                    string.Empty, GetRule(foreignKey[0][2]), GetRule(foreignKey[0][3])));
+                    string.Empty, SQLReader.GetRule(foreignKey[0][2]), SQLReader.GetRule(foreignKey[0][3])));
             }
 
             // Compact has no check constraints.
@@ -183,24 +183,6 @@ namespace SqlServerCEDataReader
                 groups[groups.Count - 1].Add(row);
             }
             return groups;
-        }
-
-        /// <summary>
-        /// Returns the referential integrity (VistaDBReferentialIntegrity) of an update or delete rule
-        /// </summary>
-        private static int GetRule(object rule)
-        {
-            switch ((string)rule)
-            {
-                case "CASCADE":
-                    return 1;
-                case "SET NULL":
-                    return 2;
-                case "SET DEFAULT":
-                    return 3;
-                default:
-                    return 0;
-            }
         }
     }
 }
