@@ -38,6 +38,7 @@ namespace DataMigrationWizard
         private DatabaseStructure sourceDbStructure;
         private DatabaseStructure destDbStructure;
         private IMigrationDatabaseReader dbReader;
+        private IVistaDBDatabase sourceDb;
         private ThreadCallBack callBack;
 
         public DataMigrationEngine(string sourceFile, string sourcePwd, int cypherType, string destFile, string destFilePwd, int codePage, bool useUnicode, bool uppendData)
@@ -94,14 +95,15 @@ namespace DataMigrationWizard
         /// </summary>
         private void OperationCallback(IVistaDBOperationCallbackStatus operationCallback)
         {
-            callBack((int)operationCallback.Operation, operationCallback.Message);
+            this.OnCallback((int)operationCallback.Operation, operationCallback.Message);
         }
 
         private IMigrationDatabaseReader CreateVistaDB4Reader()
         {
             // The VistaDB source is opened exclusive and read-only, so nothing else can write to
-            // it while it is read.
-            return new VistaDB4Reader(VistaDBEngine.Connections.OpenDDA().OpenDatabase(this.sourceDbFileName, VistaDBDatabaseOpenMode.ExclusiveReadOnly, this.sourceDbPassword), OperationCallback);
+            // it while it is read. The reader leaves closing it to this class.
+            this.sourceDb = VistaDBEngine.Connections.OpenDDA().OpenDatabase(this.sourceDbFileName, VistaDBDatabaseOpenMode.ExclusiveReadOnly, this.sourceDbPassword);
+            return new VistaDB4Reader(this.sourceDb, OperationCallback);
         }
 
         private IMigrationDatabaseReader CreateAccessReader()
@@ -140,6 +142,9 @@ namespace DataMigrationWizard
             }
 
             this.sourceDbStructure = this.dbReader.GetDatabaseStructure();
+            // The VistaDB source is closed, so that GenerateDestinationDatabase can open it again.
+            if (this.sourceDb != null)
+                this.sourceDb.Dispose();
 
             // The destination structure is derived from the source using the migration type and
             // the destination LCID. That LCID must be set before this call to take effect.
@@ -168,8 +173,9 @@ namespace DataMigrationWizard
             // and is later set to -1 for tables that were not built.
             var destinationRowCount = new long[this.destDbStructure == null ? 0 : this.destDbStructure.TableCount];
 
-            // Turning the callback off here only affects OnCallback. The readers made below
-            // receive the field's value when they are created, so they get null as well.
+            // Turning the callback off here affects OnCallback, which the VistaDB reader's
+            // OperationCallback goes through. The foreign readers made below receive the field's
+            // value when they are created, so they get null as well.
             this.callBack = null;   // for foreign formats swith off callback because of performance
 
             IMigrationDatabaseReader dbReader = null;
@@ -392,6 +398,8 @@ namespace DataMigrationWizard
             finally
             {
                 dbReader.CloseDatabase();
+                if (this.sourceDb != null)
+                    this.sourceDb.Dispose();
             }
         }
 

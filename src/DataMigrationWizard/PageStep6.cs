@@ -160,6 +160,7 @@ namespace DataMigrationWizard
 
 			this.pbProgress.Visible = true;
 			this.pbProgress.Value = 0;
+			this.currentPercents = -1;
 
 			this.parent.Migrate(this.AddMessage, this.ProgressBar, this.ProgressStatus);
 		}

@@ -95,7 +95,7 @@ namespace DataMigrationWizard
 			}
 			catch (Exception exception)
 			{
-				MessageBox.Show(exception.Message, Application.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Error);
+				MessageBox.Show(exception.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 		}
 
@@ -103,8 +103,8 @@ namespace DataMigrationWizard
 		{
 			using (var dlgFile = new SaveFileDialog())
 			{
-				// The dialog does not warn when the chosen file already exists.
-				dlgFile.OverwritePrompt = false;
+				// The dialog asks before it lets an existing file be replaced.
+				dlgFile.OverwritePrompt = true;
 				dlgFile.Filter = "VistaDB Data Migration Script (*.vdm6)|*.vdm6;*.vdm5;*.vdm4|All files (*.*)|*.*";
 				dlgFile.FileName = fileName;
 				// Cancelling saves nothing and shows no message.

@@ -105,10 +105,6 @@ namespace VistaDBReader
             {
                 throw ex;
             }
-            catch
-            {
-            }
-            return null;
         }
         /// <summary>
         /// Returns views structures

@@ -1,5 +1,6 @@
 // Stand-in for the database engine: a database is a file in this stand-in's own format (a serialized
-// object graph), read when it is opened and written when it is disposed after a change.
+// object graph), read when it is opened and written when it is disposed after a change. Both open
+// modes are exclusive: a file that is open is refused to a second open until it is disposed.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -83,6 +84,8 @@ namespace VistaDB.DDA
             @"^\s*(?:set\s+check\s+view\s+off\s*;\s*)?(CREATE\s+(VIEW|FUNCTION|PROCEDURE)\s+(?:(?:\[[^\]]*\]|\w+)\.)?(?:\[([^\]]+)\]|(\w+))[\s\S]*)$",
             RegexOptions.IgnoreCase);
 
+        private static readonly HashSet<string> OpenFiles = new HashSet<string>();
+
         private readonly List<TableSchema> tables = new List<TableSchema>();
         // Views, functions and procedures: kind, name and statement.
         private readonly List<string[]> objects = new List<string[]>();
@@ -99,6 +102,8 @@ namespace VistaDB.DDA
         private bool changed;
         [NonSerialized]
         private bool closed;
+        [NonSerialized]
+        private bool opened;
 
         internal Database(string fileName, string password, int pageSize, int lcid, bool caseSensitive)
         {
@@ -114,8 +119,14 @@ namespace VistaDB.DDA
         {
             if ((password ?? string.Empty) != (this.password ?? string.Empty))
                 throw new VistaDBException("Invalid password for database " + fileName);
+            lock (OpenFiles)
+            {
+                if (!OpenFiles.Add(Path.GetFullPath(fileName)))
+                    throw new VistaDBException("Database " + fileName + " is open exclusively");
+            }
             this.fileName = fileName;
             this.readOnly = readOnly;
+            this.opened = true;
         }
 
         internal void Change()
@@ -203,6 +214,11 @@ namespace VistaDB.DDA
             {
                 using (FileStream stream = File.Create(this.fileName))
                     new BinaryFormatter().Serialize(stream, this);
+            }
+            if (this.opened && !this.closed)
+            {
+                lock (OpenFiles)
+                    OpenFiles.Remove(Path.GetFullPath(this.fileName));
             }
             this.closed = true;
         }

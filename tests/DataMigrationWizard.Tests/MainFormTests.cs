@@ -18,6 +18,11 @@ namespace DataMigrationWizard.Tests
             return form.Controls.Find(name, true)[0];
         }
 
+        private static IEnumerable<Button> Buttons(Control control)
+        {
+            return control.Controls.Cast<Control>().SelectMany(child => Buttons(child)).Concat(control.Controls.OfType<Button>());
+        }
+
         private static void WaitFor(Func<bool> condition)
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -52,6 +57,13 @@ namespace DataMigrationWizard.Tests
                 Assert.Equal("Step 7", Find(form, "labelStep").Text);
                 Assert.True(Find(form, "btnFinish").Enabled);
                 Assert.False(Find(form, "btOpenDatabase").Visible);
+
+                // A new migration of the same source opens it again.
+                ((Button)Find(form, "buttonNewMigration")).PerformClick();
+                Assert.Equal("Step 3b", Find(form, "labelStep").Text);
+                ((Button)Find(form, "btnNext")).PerformClick();
+                WaitFor(() => Find(form, "btnNext").Enabled);
+                Assert.Contains("Migration finished", form.Log);
             }
 
             using (IVistaDBDatabase db = VistaDBEngine.Connections.OpenDDA().OpenDatabase(destination, VistaDBDatabaseOpenMode.ExclusiveReadOnly, "new"))
@@ -72,6 +84,38 @@ namespace DataMigrationWizard.Tests
                     table.Next();
                     Assert.Null(table.Get(2));
                 }
+            }
+        }
+
+        [Fact]
+        public void SavingTheScriptOverAnExistingFileAsksFirst()
+        {
+            using (MainForm form = Run("VistaDB", TestDatabase.Create(null), TestDatabase.TempFile(".vdb")))
+            {
+                ((Button)Find(form, "btnNext")).PerformClick();
+                File.WriteAllText(form.GetScriptFileName(), "kept");
+                bool asked = false;
+                using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+                {
+                    // Answers the dialogs that page 7 opens: Cancel to the question whether to
+                    // replace the file, OK to a message, and Save in the file dialog, or Cancel
+                    // there once the question was answered.
+                    timer.Tick += (sender, e) =>
+                    {
+                        Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(open => open != form);
+                        if (dialog == null)
+                            return;
+                        List<string> texts = Buttons(dialog).Select(button => button.Text).ToList();
+                        bool question = texts.Contains("OK") && texts.Contains("Cancel");
+                        asked |= question;
+                        string answer = texts.Contains("OK") && !question ? "OK" : texts.Contains("Save") && !asked ? "Save" : "Cancel";
+                        dialog.BeginInvoke((Action)Buttons(dialog).First(button => button.Text == answer).PerformClick);
+                    };
+                    timer.Start();
+                    ((Button)Find(form, "btnSaveScript")).PerformClick();
+                }
+                Assert.True(asked);
+                Assert.Equal("kept", File.ReadAllText(form.GetScriptFileName()));
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using VistaDB;
 using VistaDB.DDA;
@@ -61,6 +62,9 @@ namespace DataMigrationWizard.Tests
                 Assert.Equal(new object[] { 1, "two" }, table.GetRecord(parent));
                 Assert.Null(table.GetRecord(parent));
                 table.Close();
+
+                db.Dispose();
+                Assert.Throws<ArgumentNullException>(() => reader.OpenTable("Parent"));
             }
         }
 
