@@ -2,7 +2,6 @@ namespace DataMigrationWizard
 {
     using System;
     using System.Collections.Generic;
-    using System.Data.Common;
     using System.Globalization;
     using System.IO;
     using VistaDB;

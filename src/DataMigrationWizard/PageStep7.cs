@@ -3,9 +3,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using VistaDB.DDA;
 
 namespace DataMigrationWizard
 {
