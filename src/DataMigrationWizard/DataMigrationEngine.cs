@@ -224,11 +224,11 @@ namespace DataMigrationWizard
                 }
 
                 // Progress units: each selected table counts its rows plus 10 for creating its
-                // objects. The step is 2% of that total (PercentLimit is 2), so the bar moves
+                // objects. The step is PercentLimit (2) percent of that total, so the bar moves
                 // about every fiftieth of the work. Example: 1,000 rows in two tables gives 1,020
                 // units and a step of 20 rows. A total under 50 gives a step of 0, which AddRows
                 // raises to 1.
-                long progressStep = rowCount * 2 / 100;
+                long progressStep = rowCount * PercentLimit / 100;
                 destinationDb = this.CreateDatabase();
                 try
                 {
