@@ -45,7 +45,7 @@ namespace VistaDBReader
                     throw new ArgumentNullException("Database can't be null reference and should be opened"); 
                 }
 
-                ArrayList tableNames = new ArrayList();
+                ArrayList tableNames;
                 TableStructure[] tblStructures = null;
                 ViewStructure[] viewStructures = null;
 
@@ -148,8 +148,7 @@ namespace VistaDBReader
 
         private TableStructure GetTableSchema(string tblName)
         {
-            IVistaDBTableSchema schema = null;
-            schema = db.TableSchema(tblName);
+            IVistaDBTableSchema schema = db.TableSchema(tblName);
 
             int colCnt = schema.ColumnCount;
             ColumnStructure[] colsStructures = new ColumnStructure[colCnt];
@@ -268,7 +267,7 @@ namespace VistaDBReader
             }
             col = sb.ToString();
 
-            return new ForeignKeyStructure(fkInfo.Name,          // index nam
+            return new ForeignKeyStructure(fkInfo.Name,          // foreign key name
                                         fkInfo.PrimaryTable,     // primary table
                                         fkInfo.ForeignTable,     // foreign table
                                         pTblColumns,             // primary table column
